@@ -52,11 +52,14 @@ sealed class Run : IDisposable
         return p;
     }
 
-    // The Dog Pack stand-in on a jobs file.
+    // A job that keeps writing for a minute, with no command running.
+    public static readonly string Thinking = string.Join("\\n", Enumerable.Repeat("think 1", 60));
+
+    // The Dog Pack stand-in on a jobs file, written with ' for ".
     public void Pack(string jobs)
     {
         PackPort = FreePort();
-        File.WriteAllText(Path.Combine(Home, "jobs.json"), jobs);
+        File.WriteAllText(Path.Combine(Home, "jobs.json"), jobs.Replace('\'', '"'));
         Start("TheDogPack.exe", "jobs.json --port " + PackPort);
         Until(() => Call("GET", PackPort, "/api/state").Code == 200);
     }
@@ -64,7 +67,7 @@ sealed class Run : IDisposable
     // The watchdog, with a config.json written first when one is given.
     public void Watchdog(string args, string config = null)
     {
-        if (config != null) File.WriteAllText(Path.Combine(Data, "config.json"), config);
+        if (config != null) File.WriteAllText(Path.Combine(Data, "config.json"), config.Replace('\'', '"'));
         Port = FreePort();
         Start("watchdog.exe", "--port " + Port + " --api http://localhost:" + (PackPort > 0 ? PackPort : FreePort()) + " " + args);
         Until(() => Call("GET", Port, "/status").Code == 200);
@@ -117,6 +120,12 @@ sealed class Run : IDisposable
         return r.Json;
     }
 
+    // The one thing a POST says it did.
+    public string Did(string path, string body = "{}")
+    {
+        return ((IEnumerable)Post(path, body)["did"]).Cast<string>().Single();
+    }
+
     public Dictionary<string, object> Status() { return Call("GET", Port, "/status").Json; }
 
     public Dictionary<string, object> Task(int id) { return Call("GET", PackPort, "/api/task?id=" + id + "&from=0").Json; }
@@ -138,6 +147,26 @@ sealed class Run : IDisposable
     {
         string f = Path.Combine(Data, "ledger.json");
         return File.Exists(f) ? File.ReadAllText(f) : "";
+    }
+
+    // A live process with USERPROFILE set to this run's home and this name, or 0.
+    public int Find(string name)
+    {
+        foreach (string dir in Directory.GetDirectories("/proc"))
+            try
+            {
+                if (File.ReadAllText(dir + "/comm").Trim() == name && Alive(int.Parse(Path.GetFileName(dir)))
+                    && File.ReadAllText(dir + "/environ").Split('\0').Contains("USERPROFILE=" + Home))
+                    return int.Parse(Path.GetFileName(dir));
+            }
+            catch (Exception) { }
+        return 0;
+    }
+
+    public static bool Alive(int pid)
+    {
+        string stat = "/proc/" + pid + "/stat";
+        return File.Exists(stat) && !File.ReadAllText(stat).Contains(") Z ");
     }
 
     public static void Until(Func<bool> ok, double seconds = 30)
