@@ -1,0 +1,59 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+// Job 8: the microphone, on the speech engine stand-in that hears a file's lines.
+public class MicTests
+{
+    static string Engine = Path.Combine(Run.Root, "out", "WindowsDictation.exe");
+
+    static string Finals(System.Collections.Generic.Dictionary<string, object> mic)
+    {
+        return string.Join("|", ((System.Collections.IEnumerable)mic["finals"]).Cast<string>());
+    }
+
+    [Fact]
+    public void HearsTheLinesUntilStoppedOrNobodyAsks()
+    {
+        using (Run run = new Run())
+        {
+            string phrases = Path.Combine(run.Home, "phrases.txt");
+            File.WriteAllText(phrases, "hello there world\nsay \"quoted\" \u00e9\n");
+            run.Watchdog("--mic-engine \"" + Engine + "\" --mic-args \"" + phrases + "\"");
+            run.Post("/mic/start");
+            Run.Until(() => (int)run.Post("/mic/status")["total"] == 2);
+            var mic = run.Post("/mic/status");
+            Assert.Equal("listening", mic["state"]);
+            Assert.Equal("phrases.txt", mic["device"]);
+            Assert.Equal("hello there world|say \"quoted\" \u00e9", Finals(mic));
+            Assert.Equal("say \"quoted\" \u00e9", Finals(run.Post("/mic/status", "{\"from\":1}")));
+
+            run.Post("/mic/stop");
+            Run.Until(() => run.Post("/mic/status")["state"].Equals("off"));
+            Assert.Equal(2, run.Post("/mic/status")["total"]);
+
+            run.Post("/mic/start");
+            Run.Until(() => run.Post("/mic/status")["state"].Equals("listening"));
+            Run.Until(() => ((System.Collections.IEnumerable)run.Status()["log"]).Cast<string>().Any(l => l.EndsWith("Mic turned off: the screen went away.")));
+            Assert.Equal("off", run.Post("/mic/status")["state"]);
+        }
+    }
+
+    [Fact]
+    public void SaysWhatIsWrong()
+    {
+        using (Run run = new Run())
+        {
+            run.Watchdog("--mic-engine /nowhere/WindowsDictation.exe");
+            var mic = run.Post("/mic/start");
+            Assert.Equal("off", mic["state"]);
+            Assert.Equal("The mic uses Mouthpiece's speech engine, and it is not installed on this PC.", mic["problem"]);
+            Assert.Equal("no", run.Post("/mic/other")["error"]);
+
+            run.Watchdog("--mic-engine \"" + Engine + "\" --mic-args /nowhere/phrases.txt");
+            run.Post("/mic/start");
+            Run.Until(() => run.Post("/mic/status")["problem"].Equals("Windows has no microphone turned on."));
+            Assert.Equal("off", run.Post("/mic/status")["state"]);
+        }
+    }
+}
