@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -7,7 +8,7 @@ public class LineTests
 {
     static object Setting(Run run, string key)
     {
-        return ((System.Collections.Generic.Dictionary<string, object>)run.PackState()["settings"])[key];
+        return ((Dictionary<string, object>)run.PackState()["settings"])[key];
     }
 
     static string LastEvent(Run run, int id)

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -7,9 +8,9 @@ public class MicTests
 {
     static string Engine = Path.Combine(Run.Root, "out", "WindowsDictation.exe");
 
-    static string Finals(System.Collections.Generic.Dictionary<string, object> mic)
+    static string Finals(Dictionary<string, object> mic)
     {
-        return string.Join("|", ((System.Collections.IEnumerable)mic["finals"]).Cast<string>());
+        return string.Join("|", Run.Strings(mic, "finals"));
     }
 
     [Fact]
@@ -34,7 +35,7 @@ public class MicTests
 
             run.Post("/mic/start");
             Run.Until(() => run.Post("/mic/status")["state"].Equals("listening"));
-            Run.Until(() => ((System.Collections.IEnumerable)run.Status()["log"]).Cast<string>().Any(l => l.EndsWith("Mic turned off: the screen went away.")));
+            Run.Until(() => Run.Strings(run.Status(), "log").Any(l => l.EndsWith("Mic turned off: the screen went away.")));
             Assert.Equal("off", run.Post("/mic/status")["state"]);
         }
     }

@@ -92,7 +92,12 @@ sealed class Run : IDisposable
         public int Code;
         public string Body;
         public WebHeaderCollection Headers;
-        public Dictionary<string, object> Json { get { return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Body); } }
+        public Dictionary<string, object> Json { get { return Parse(Body); } }
+    }
+
+    public static Dictionary<string, object> Parse(string json)
+    {
+        return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json);
     }
 
     public static Reply Call(string method, int port, string path, string body = null, params string[] headers)
@@ -123,7 +128,7 @@ sealed class Run : IDisposable
     // The one thing a POST says it did.
     public string Did(string path, string body = "{}")
     {
-        return ((IEnumerable)Post(path, body)["did"]).Cast<string>().Single();
+        return Strings(Post(path, body), "did").Single();
     }
 
     public Dictionary<string, object> Status() { return Call("GET", Port, "/status").Json; }
@@ -135,6 +140,11 @@ sealed class Run : IDisposable
     public static List<Dictionary<string, object>> List(Dictionary<string, object> o, string key)
     {
         return ((IEnumerable)o[key]).Cast<Dictionary<string, object>>().ToList();
+    }
+
+    public static List<string> Strings(Dictionary<string, object> o, string key)
+    {
+        return ((IEnumerable)o[key]).Cast<string>().ToList();
     }
 
     // The watchdog's view of one job.

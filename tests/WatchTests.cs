@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -9,7 +10,7 @@ public class WatchTests
 {
     const string Fast = "--tick 1 --warmup 0 --cooldown 5";
 
-    static string Labels(System.Collections.Generic.Dictionary<string, object> status)
+    static string Labels(Dictionary<string, object> status)
     {
         return string.Join("|", Run.List(status, "jobs").Select(j => j["id"] + ":" + j["label"]));
     }
@@ -30,8 +31,7 @@ public class WatchTests
             Assert.Equal("2 jobs moving, 0 stuck.", run.Status()["summary"]);
 
             var once = run.Start("watchdog.exe", "--once --tick 7 --warmup 0 --api http://localhost:" + run.PackPort, true);
-            var printed = new System.Web.Script.Serialization.JavaScriptSerializer()
-                .Deserialize<System.Collections.Generic.Dictionary<string, object>>(once.StandardOutput.ReadToEnd());
+            var printed = Run.Parse(once.StandardOutput.ReadToEnd());
             Assert.Equal(expected, Labels(printed));
             Assert.Equal("2 jobs moving, 0 stuck.", printed["summary"]);
         }
