@@ -60,7 +60,7 @@ static class DictationMic
 
     /* Whether the pilot still wants the microphone on. The engine may still be
      * getting ready, so Start and Stop record the wish, and the engine is told
-     * when it reports ready or listening. */
+     * when it reports ready, listening or stopped. */
     static bool Want;
 
     /* Counts the dictations, so the page can tell a new one from an earlier
@@ -119,6 +119,10 @@ static class DictationMic
     static void Start()
     {
         if (State == "loading" || State == "listening") return;
+
+        /* The engine is still handing over the last dictation's words; the new
+         * one begins when it has stopped. */
+        if (State == "finishing") { Want = true; return; }
 
         /* Words left from an earlier time are put aside, not given to a new
          * dictation. */
@@ -293,6 +297,7 @@ static class DictationMic
             Partial = "";
             State = "off";
             LastUse = DateTime.Now;
+            if (Want) Start();                  /* started again while finishing */
         }
         else if (type == "error")
         {

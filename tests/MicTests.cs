@@ -29,14 +29,23 @@ public class MicTests
             Assert.Equal("hello there world|say \"quoted\" \u00e9", Finals(mic));
             Assert.Equal("say \"quoted\" \u00e9", Finals(run.Post("/mic/status", "{\"from\":1}")));
 
+            // Started again while the engine hands over the last words: those stay
+            // with the old dictation, and the new one begins once it has stopped.
+            File.AppendAllText(phrases, "late words\n");
+            run.Post("/mic/stop");
+            Assert.Equal("finishing", run.Post("/mic/start")["state"]);
+            Run.Until(() => (int)(mic = run.Post("/mic/status"))["session"] == 2 && (int)mic["total"] == 3);
+            Assert.Equal("hello there world|say \"quoted\" \u00e9|late words", Finals(mic));
+            Assert.Equal("listening", mic["state"]);
+
             run.Post("/mic/stop");
             Run.Until(() => run.Post("/mic/status")["state"].Equals("off"));
-            Assert.Equal(2, run.Post("/mic/status")["total"]);
+            Assert.Equal(3, run.Post("/mic/status")["total"]);
 
             run.Post("/mic/start");
             Run.Until(() => run.Post("/mic/status")["state"].Equals("listening"));
             Run.Until(() => Run.Strings(run.Status(), "log").Any(l => l.EndsWith("Mic turned off: the screen went away.")));
-            Assert.Equal("off", run.Post("/mic/status")["state"]);
+            Run.Until(() => run.Post("/mic/status")["state"].Equals("off"));
         }
     }
 

@@ -2,11 +2,13 @@
 // these machines. It hears phrases from a text file instead of a microphone:
 //   WindowsDictation.exe PHRASES.txt
 // and talks as the engine does: words on standard input (start, stop, exit), a JSON
-// line for each thing it has to say on standard output.
+// line for each thing it has to say on standard output. Lines added to the file while
+// it listens are the last words, handed over a second after stop, as it finishes.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 using System.Web.Script.Serialization;
 
 static class Dictation
@@ -29,16 +31,33 @@ static class Dictation
         return o;
     }
 
+    static void Hear(string[] lines, int from)
+    {
+        for (int i = from; i < lines.Length; i++)
+        {
+            string[] words = lines[i].Split(' ');
+            Say(Msg("level", "level", 2 + lines[i].Length % 8));
+            Say(Msg("speech", "text", string.Join(" ", words, 0, (words.Length + 1) / 2), "isFinal", false));
+            Say(Msg("speech", "text", lines[i], "isFinal", true));
+        }
+    }
+
     static int Main(string[] a)
     {
         string file = string.Join(" ", a);
         Say(Msg("ready"));
         string word;
+        int heard = 0;
         while ((word = Console.In.ReadLine()) != null)
         {
             word = word.Trim();
             if (word == "exit") return 0;
-            if (word == "stop") Say(Msg("stopped"));
+            if (word == "stop")
+            {
+                Thread.Sleep(1000);
+                try { Hear(File.ReadAllLines(file), heard); } catch { }
+                Say(Msg("stopped"));
+            }
             if (word != "start") continue;
             string[] lines;
             try { lines = File.ReadAllLines(file); }
@@ -49,13 +68,8 @@ static class Dictation
             }
             Say(Msg("notice", "message", "Using microphone: " + Path.GetFileName(file)));
             Say(Msg("listening"));
-            foreach (string line in lines)
-            {
-                string[] words = line.Split(' ');
-                Say(Msg("level", "level", 2 + line.Length % 8));
-                Say(Msg("speech", "text", string.Join(" ", words, 0, (words.Length + 1) / 2), "isFinal", false));
-                Say(Msg("speech", "text", line, "isFinal", true));
-            }
+            Hear(lines, 0);
+            heard = lines.Length;
         }
         return 0;
     }
