@@ -496,9 +496,9 @@ static class Watchdog
             string f = Path.Combine(Path.GetDirectoryName(DataDir.TrimEnd('\\')) ?? "", "state.json");
             string json; using (FileStream fs = new FileStream(f, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) using (StreamReader r = new StreamReader(fs, Encoding.UTF8)) json = r.ReadToEnd();
             Dictionary<int, string> map = new Dictionary<int, string>();
-            foreach (object js in L(Parse(json), "jobs"))
+            foreach (object job in L(Parse(json), "jobs"))
             {
-                map[I(js, "id")] = S(js, "sid");
+                map[I(job, "id")] = S(job, "sid");
             }
             Sids = map;
         }
@@ -548,10 +548,10 @@ static class Watchdog
             .ToList();
 
         List<object> tasks = L(state, "tasks").ToList();
-        Int32.TryParse(S(Set(state), "maxParallel"), out Slots);
+        Int32.TryParse(S(Settings(state), "maxParallel"), out Slots);
         Busy = tasks.Count(t => S(t, "status") == "running");
         if (tasks.Any(t => S(t, "status") == "running")) ReadSids();
-        List<View> out_ = new List<View>();
+        List<View> views = new List<View>();
         HashSet<int> taken = new HashSet<int>(); // each worker belongs to one job
         Dictionary<int, Proc> mine = new Dictionary<int, Proc>();
         List<object> active = tasks.Where(t => S(t, "status") == "running" && !B(t, "checking")).ToList();
@@ -617,7 +617,7 @@ static class Watchdog
             }
             else continue;
 
-            out_.Add(v);
+            views.Add(v);
         }
 
         foreach (int id in Mems.Keys.Where(x => !tasks.Any(t => I(t, "id") == x && S(t, "status") == "running")).ToList())
@@ -626,14 +626,14 @@ static class Watchdog
         Prev.Clear();
         foreach (KeyValuePair<int, Proc> kv in ps) Prev[kv.Key] = kv.Value;
 
-        Views = out_;
+        Views = views;
         LastLook = now;
 
-        int moving = out_.Count(v => v.state == "moving");
-        int quiet = out_.Count(v => v.state == "quiet");
-        int stuck = out_.Count(v => v.stuck);
-        int needs = out_.Count(v => v.state == "needs");
-        int recovering = out_.Count(v => v.state == "recovering");
+        int moving = views.Count(v => v.state == "moving");
+        int quiet = views.Count(v => v.state == "quiet");
+        int stuck = views.Count(v => v.stuck);
+        int needs = views.Count(v => v.state == "needs");
+        int recovering = views.Count(v => v.state == "recovering");
         Summary = moving + quiet + stuck + needs + recovering == 0 ? "No job is running."
             : Plural(moving, "job") + " moving, " + (quiet > 0 ? quiet + " quiet, " : "") + stuck + " stuck"
               + (recovering > 0 ? ", " + recovering + " just kicked" : "")
@@ -689,14 +689,14 @@ static class Watchdog
         string shown = string.Join(",", cmds.Select(c => c.pid).OrderBy(n => n));
 
         bool fresh = shown != m.pids;
-        List<string> using_ = new List<string>();
+        List<string> working = new List<string>();
         foreach (Proc c in cmds)
         {
             Proc was;
             if (!Prev.TryGetValue(c.pid, out was)) { fresh = true; continue; }
-            if (c.cpu - was.cpu >= 0.02 || c.io != was.io) { fresh = true; using_.Add(c.name); }
+            if (c.cpu - was.cpu >= 0.02 || c.io != was.io) { fresh = true; working.Add(c.name); }
         }
-        v.running = string.Join(", ", (using_.Count > 0 ? using_.Distinct() : cmds.Select(c => c.name).Distinct()).Take(4));
+        v.running = string.Join(", ", (working.Count > 0 ? working.Distinct() : cmds.Select(c => c.name).Distinct()).Take(4));
         m.pids = shown;
         if (fresh) m.lastActive = now;
 
@@ -707,20 +707,20 @@ static class Watchdog
         v.quiet = quiet;
 
         List<Kick> tries = Tries(id);
-        Kick last2 = tries.LastOrDefault();
+        Kick lastKick = tries.LastOrDefault();
         // The cooldown only holds while the job has written nothing since its
         // last kick.
-        if (last2 != null && (now - last2.at).TotalSeconds < Cooldown && life < last2.at)
+        if (lastKick != null && (now - lastKick.at).TotalSeconds < Cooldown && life < lastKick.at)
         {
             v.state = "recovering"; v.label = "Kicked, giving it time";
-            v.detail = "Kicked " + Mins((now - last2.at).TotalSeconds) + " ago (" + last2.kind + "). It gets " + Mins(Cooldown) + " to move before anything else is tried.";
+            v.detail = "Kicked " + Mins((now - lastKick.at).TotalSeconds) + " ago (" + lastKick.kind + "). It gets " + Mins(Cooldown) + " to move before anything else is tried.";
             return;
         }
 
         if (w == null)
         {
             // A job with no matched worker is only treated as stalled once every worker is matched to some job.
-            if (allMatched && quiet >= WorkerMinutes * 60) { Stuck(v, tries, last2, now, life, "No output for " + Mins(quiet) + ", and its worker process is gone."); return; }
+            if (allMatched && quiet >= WorkerMinutes * 60) { Stuck(v, tries, lastKick, now, life, "No output for " + Mins(quiet) + ", and its worker process is gone."); return; }
             v.state = "moving"; v.label = "Could not match it to a process";
             v.detail = "Left alone, because the watchdog is not sure which process is this job.";
             return;
@@ -736,7 +736,7 @@ static class Watchdog
             if (fresh && silent >= LongSilent)
             {
                 v.hung = cmds.Where(c => { Proc p; return !ps.TryGetValue(c.parent, out p) || !cmds.Any(x => x.pid == p.pid); }).ToList();
-                v.moved = last2 == null || life > last2.at;
+                v.moved = lastKick == null || life > lastKick.at;
                 v.state = "moving"; v.wake = true; v.label = "Long command, no output";
                 v.detail = "No output for " + Mins(silent) + ", but its command is using CPU or disk, so it is left running. If you think it is stuck, wake it.";
                 return;
@@ -749,20 +749,20 @@ static class Watchdog
             }
             // Only the outermost of the commands is ended: its tree goes with it.
             v.hung = cmds.Where(c => { Proc p; return !ps.TryGetValue(c.parent, out p) || !cmds.Any(x => x.pid == p.pid); }).ToList();
-            v.moved = last2 == null || life > last2.at;
+            v.moved = lastKick == null || life > lastKick.at;
             if (quiet < Minutes * 60)
             {
                 v.state = "quiet"; v.wake = true; v.label = "Quiet, being watched";
                 v.detail = "Nothing new for " + Mins(quiet) + ", and its command is idle. It may be waiting on something slow. It is kicked at " + Mins(Minutes * 60) + ".";
                 return;
             }
-            Stuck(v, tries, last2, now, life, "No output for " + Mins(quiet) + ", and its command is doing nothing: no CPU, no disk, no network.");
+            Stuck(v, tries, lastKick, now, life, "No output for " + Mins(quiet) + ", and its command is doing nothing: no CPU, no disk, no network.");
             return;
         }
         if (quiet < WorkerMinutes * 60) { v.state = "moving"; v.label = "Quiet, probably thinking";
             v.detail = "Nothing new for " + Mins(quiet) + ", and nothing is running. A real worker can think for up to 7 minutes, so it gets " + Mins(WorkerMinutes * 60) + "."; return; }
 
-        Stuck(v, tries, last2, now, life, "No output for " + Mins(quiet) + ", and no command is running.");
+        Stuck(v, tries, lastKick, now, life, "No output for " + Mins(quiet) + ", and no command is running.");
     }
 
     static void Stuck(View v, List<Kick> tries, Kick last, DateTime now, DateTime life, string why)
@@ -860,7 +860,7 @@ static class Watchdog
 
     // ---------- the settings Dog Pack already keeps, read and changed --------
 
-    static object Set(Dictionary<string, object> st)
+    static object Settings(Dictionary<string, object> st)
     {
         object s;
         st.TryGetValue("settings", out s);
@@ -871,7 +871,7 @@ static class Watchdog
     // sent with the rest: read from the server, altered, and sent back.
     static void SaveSlots(int n)
     {
-        object s = Set(Parse(Get("/api/state")));
+        object s = Settings(Parse(Get("/api/state")));
         Func<string, bool> on = k => S(s, k) != "off";
         Dictionary<string, object> b = new Dictionary<string, object>
         {
@@ -926,7 +926,7 @@ static class Watchdog
             return "Claude is away right now, so job #" + id + " stays in line.";
 
         int running = tasks.Count(t => S(t, "status") == "running");
-        int limit; Int32.TryParse(S(Set(state), "maxParallel"), out limit);
+        int limit; Int32.TryParse(S(Settings(state), "maxParallel"), out limit);
         if (running >= HardMax)
             return "All " + HardMax + " slots are in use, and that is the most The Dog Pack allows. Job #" + id + " stays in line.";
 
