@@ -368,7 +368,7 @@ static class Watchdog
                 int k = 0; while (k < Mark.Length && env[s + k] == Mark[k]) k++;
                 if (k < Mark.Length) continue;
                 int n = 0;
-                for (int e = s + k; e + 1 < size && env[e + 1] == 0 && env[e] >= 48 && env[e] <= 57; e += 2) n = n * 10 + (env[e] - 48);
+                for (int e = s + k; e + 1 < size && env[e + 1] == 0 && env[e] >= '0' && env[e] <= '9'; e += 2) n = n * 10 + (env[e] - '0');
                 Array.Clear(env, 0, env.Length);
                 return n;
             }
